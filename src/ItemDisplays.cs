@@ -1,3 +1,4 @@
+using Il2Cpp;
 using LorbeRio.Items;
 using LorbeRio.Shops.Model;
 
