@@ -168,6 +168,8 @@ namespace Unity.Netcode
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         internal Link Link;
+        /// <summary>True while linked to another game over the loopback.</summary>
+        public bool IsNetworked => Link != null;
         private readonly Il2CppSystem.Collections.Generic.List<ulong> _clientIds = new();
         /// <summary>The host and its clients (host only).</summary>
         public Il2CppSystem.Collections.Generic.List<ulong> ConnectedClientsIds => IsServer ? _clientIds : null;
@@ -211,7 +213,6 @@ namespace Unity.Netcode
         {
             if (!IsServer || Link == null) return;
             foreach (var id in _clientScene.Keys.ToList()) _clientScene[id] = null;
-            _rpcs.Clear();
             Link.Broadcast("scene\t" + scene);
         }
 
@@ -239,8 +240,6 @@ namespace Unity.Netcode
                     _clientScene[from] = f[1];
                     foreach (var no in SpawnManager.SpawnedObjects.Values.OrderBy(o => o.NetworkObjectId).ToList())
                         Link.Send(from, SpawnMessage(no));
-                    foreach (var (id, rpc) in _rpcs.ToList())
-                        if (SpawnManager.SpawnedObjects.ContainsKey(id)) Link.Send(from, "rpc\t" + id + "\t" + rpc);
                     SceneManager?.Raise(new SceneEvent
                     {
                         SceneEventType = _synced.Add(from) ? SceneEventType.SynchronizeComplete : SceneEventType.LoadComplete,
@@ -263,15 +262,11 @@ namespace Unity.Netcode
             }
         }
         private readonly HashSet<ulong> _synced = new();
-        /// <summary>RPCs already sent this scene, sent again to a client that syncs later (the
-        /// engine keeps their effect in the object's state).</summary>
-        private readonly List<(ulong, string)> _rpcs = new();
 
         /// <summary>Runs an RPC of a spawned object on every client.</summary>
         internal void SendRpc(NetworkObject no, string name)
         {
             if (!IsServer || Link == null || no == null || !no.IsSpawned) return;
-            _rpcs.Add((no.NetworkObjectId, name));
             SendToSynced("rpc\t" + no.NetworkObjectId + "\t" + name);
         }
 

@@ -21,7 +21,7 @@ public static class Program
 {
     private const float Step = 1f / 60f;
     private static bool _spawnScenePending;
-    private static readonly Stopwatch _clock = Stopwatch.StartNew();
+    private static readonly Stopwatch _clock = new();
     private static long _networkFrames;
 
     public static int Main(string[] args)
@@ -70,10 +70,12 @@ public static class Program
             case "quit": return false;
             case "host":
                 nm.StartHost(rest.Length > 0 ? int.Parse(rest) : 0);
+                _clock.Start();
                 Console.WriteLine(rest.Length > 0 ? $"hosting on 127.0.0.1:{rest}" : "hosting alone");
                 break;
             case "join":
                 Console.WriteLine(nm.StartClient(int.Parse(rest)) ? $"joining 127.0.0.1:{rest}" : "no host on 127.0.0.1:" + rest);
+                _clock.Start();
                 for (int i = 0; i < 600 && !nm.IsConnectedClient; i++) Frame();
                 break;
             case "scene":
@@ -133,14 +135,11 @@ public static class Program
         GUI.EndFrame();
         Input.SetFrame(Array.Empty<KeyCode>(), Array.Empty<KeyCode>(), "");
         // With another game on the line, the clock keeps to real time.
-        if (nm.IsListening && (nm.ConnectedClientsIds?.Count > 1 || !nm.IsServer))
+        if (nm.IsNetworked)
         {
-            var due = ++_networkFrames * Step * 1000;
-            var ahead = due - _clock.ElapsedMilliseconds;
+            var ahead = ++_networkFrames * Step * 1000 - _clock.ElapsedMilliseconds;
             if (ahead > 0) Thread.Sleep((int)ahead);
         }
-        else _clock.Restart();
-        if (!nm.IsListening || nm.ConnectedClientsIds?.Count <= 1 && nm.IsServer) _networkFrames = 0;
     }
 
     /// <summary>Every shop slot of the loaded scene as this game shows it.</summary>
