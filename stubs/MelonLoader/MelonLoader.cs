@@ -83,7 +83,11 @@ namespace MelonLoader
         }
 
         public static void SceneWasLoaded(int buildIndex, string name) => Each(m => m.OnSceneWasLoaded(buildIndex, name));
-        public static void Update() => Each(m => m.OnUpdate());
+        public static void Update()
+        {
+            MelonPreferences.ReloadIfChanged();
+            Each(m => m.OnUpdate());
+        }
         public static void GUI() => Each(m => m.OnGUI());
 
         /// <summary>The game closes: every preference is saved.</summary>
@@ -129,6 +133,7 @@ namespace MelonLoader
         public string Description { get; internal set; }
         public bool IsHidden { get; internal set; }
         internal abstract TomlValue ToToml();
+        internal abstract void Load(TomlValue stored);
     }
 
     public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
@@ -136,6 +141,10 @@ namespace MelonLoader
         public T Value { get; set; }
         public T DefaultValue { get; internal set; }
         internal override TomlValue ToToml() => TomletMain.ValueFrom(typeof(T), Value!);
+        internal override void Load(TomlValue stored)
+        {
+            if (MelonPreferences.TryRead<T>(stored, out var v)) Value = v;
+        }
     }
 
     public sealed class MelonPreferences_Category
@@ -171,6 +180,7 @@ namespace MelonLoader
     {
         private static readonly List<MelonPreferences_Category> _categories = new();
         private static TomlDocument _file;
+        private static DateTime _fileTime;
         private static string FilePath => Path.Combine(Utils.MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
         public static MelonPreferences_Category CreateCategory(string identifier, string displayName = null)
@@ -188,6 +198,7 @@ namespace MelonLoader
             get
             {
                 if (_file != null) return _file;
+                _fileTime = File.Exists(FilePath) ? File.GetLastWriteTimeUtc(FilePath) : default;
                 try { _file = File.Exists(FilePath) ? new TomlParser().Parse(File.ReadAllText(FilePath)) : TomlDocument.CreateEmpty(); }
                 catch (Exception e)
                 {
@@ -227,6 +238,17 @@ namespace MelonLoader
             }
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             File.WriteAllText(FilePath, _file.SerializedValue);
+            _fileTime = File.GetLastWriteTimeUtc(FilePath);
+        }
+
+        /// <summary>As the loader watches the file: when it was changed outside the game, the entries take its values.</summary>
+        internal static void ReloadIfChanged()
+        {
+            if (_file == null || !File.Exists(FilePath) || File.GetLastWriteTimeUtc(FilePath) == _fileTime) return;
+            _file = null;
+            foreach (var c in _categories)
+                foreach (var e in c.Entries)
+                    if (Stored(c.Identifier, e.Identifier) is { } v) e.Load(v);
         }
     }
 }

@@ -14,7 +14,12 @@ public sealed class Caller : MelonMod
         MelonLogger.Msg("AddFile valid: " + ShopsApi.AddFile(new ShopFile
         {
             Format = 1, Mod = "caller",
-            Add = { new AddOp { Slot = "vanilla:PitOfGoblin_InBetween/Shops/LoneStand", Item = "itemmod:lantern", Weight = 1000 } },
+            Add = { new AddOp { Slot = "vanilla:PitOfGoblin_InBetween/Shops/LoneStand", Item = "itemmod:lantern" } },
+            Patch =
+            {
+                new PatchOp { Slot = "vanilla:PitOfGoblin_InBetween/Shops/LoneStand", Item = "vanilla:Apple", Remove = true },
+                new PatchOp { Slot = "vanilla:PitOfGoblin_InBetween/Shops/LoneStand", Item = "vanilla:Potion", Remove = true },
+            },
         }));
         MelonLogger.Msg("AddFile bad: " + ShopsApi.AddFile(new ShopFile { Format = 1, Mod = "caller:bad" }));
         ShopsApi.Reload();

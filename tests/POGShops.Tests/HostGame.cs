@@ -1,4 +1,8 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 // The host program keeps the mod's static state per process; tests that run it in-process must not overlap.
@@ -11,7 +15,7 @@ internal sealed class HostGame : IDisposable
 {
     public readonly string Root = Directory.CreateTempSubdirectory("pogshops-").FullName;
 
-    private static readonly string BuildDir = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Name;
+    private static readonly string BuildDir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
     private static readonly string RepoRoot = FindRoot();
     private static string HostDll => Path.Combine(RepoRoot, "stubs", "Host", "bin", BuildDir, "net10.0", "Host.dll");
 
@@ -41,14 +45,35 @@ internal sealed class HostGame : IDisposable
 
     public string Read(string relativePath) => File.ReadAllText(Path.Combine(Root, relativePath));
 
-    /// <summary>Starts the host program on a script (its lines joined by newlines).</summary>
+    /// <summary>The host program's folder; a test may run a copy of it.</summary>
+    public string HostDir = Path.GetDirectoryName(HostDll)!;
+
+    /// <summary>Starts the host program on a script, or on standard input when there is none.</summary>
     public Process Start(params string[] script)
     {
-        var scriptPath = Path.Combine(Root, "script-" + Guid.NewGuid().ToString("N") + ".txt");
-        File.WriteAllLines(scriptPath, script);
-        var p = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (var a in new[] { HostDll, Root, scriptPath }) p.ArgumentList.Add(a);
+        var p = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = script.Length == 0, UseShellExecute = false };
+        p.ArgumentList.Add(Path.Combine(HostDir, "Host.dll"));
+        p.ArgumentList.Add(Root);
+        if (script.Length > 0)
+        {
+            var scriptPath = Path.Combine(Root, "script-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllLines(scriptPath, script);
+            p.ArgumentList.Add(scriptPath);
+        }
         return Process.Start(p)!;
+    }
+
+    /// <summary>The host program taking commands one at a time.</summary>
+    public Session Play() => new(Start());
+
+    /// <summary>A port on the loopback that nothing listens on now.</summary>
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 
     /// <summary>Runs the host program on a script to its end and gives what it printed.</summary>
@@ -66,5 +91,44 @@ internal sealed class HostGame : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+
+    internal sealed class Session
+    {
+        private readonly Process _p;
+        private readonly BlockingCollection<string> _lines = new();
+
+        public Session(Process p)
+        {
+            _p = p;
+            new Thread(() =>
+            {
+                string l;
+                while ((l = p.StandardOutput.ReadLine()) != null) _lines.Add(l);
+                _lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Runs commands and gives what the program printed up to their end.</summary>
+        public string Do(params string[] commands)
+        {
+            foreach (var c in commands.Append("wait 0")) _p.StandardInput.WriteLine(c);
+            var sb = new StringBuilder();
+            foreach (var l in _lines.GetConsumingEnumerable(new CancellationTokenSource(60_000).Token))
+            {
+                if (l == "> wait 0") break;
+                sb.AppendLine(l);
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>Quits the program and gives what it printed last.</summary>
+        public string Quit()
+        {
+            _p.StandardInput.WriteLine("quit");
+            _p.StandardInput.Close();
+            Assert.True(_p.WaitForExit(60_000), "the host program did not end");
+            return string.Join("\n", _lines.GetConsumingEnumerable());
+        }
     }
 }
