@@ -47,5 +47,7 @@ public sealed class Caller : MelonMod
         {
             ModId = "ghosts", Merchants = { new MerchantDef { Id = "spook", Stalls = { "Smith", "Tinkerer" }, Goods = { new PoolEntry { Item = "itemmod:ghost" } } } },
         }));
+        ShopsApi.AddMerchants(new MerchantClass { ModId = "grumps", Merchants = { new MerchantDef { Id = "grump", Stalls = { "Smith" }, Look = () => throw new InvalidOperationException("no hats") } } });
+        ShopsApi.AddMerchants(new MerchantClass { ModId = "mutes", Merchants = { new MerchantDef { Id = "mute", Stalls = { "Smith" }, Look = () => "" } } });
     }
 }

@@ -46,7 +46,8 @@ internal sealed class HostGame : IDisposable
     public string Read(string relativePath) => File.ReadAllText(Path.Combine(Root, relativePath));
 
     /// <summary>The host program's folder; a test may run a copy of it.</summary>
-    public string HostDir = Path.GetDirectoryName(HostDll)!;
+    public static readonly string BuiltHostDir = Path.GetDirectoryName(HostDll)!;
+    public string HostDir = BuiltHostDir;
 
     /// <summary>Starts the host program on a script, or on standard input when there is none.</summary>
     public Process Start(params string[] script)
