@@ -135,7 +135,8 @@ public struct Quaternion
     {
         a %= 360f;
         if (a < 0) a += 360f;
-        return a >= 359.9999f ? 0 : a;
+        // Adding +0 turns -0 into 0, as the engine shows it.
+        return (a >= 359.9999f ? 0 : a) + 0f;
     }
 
     public static Quaternion LookRotation(Vector3 forward, Vector3 up)

@@ -17,7 +17,7 @@ internal static class DevCommands
                 Program.Frame();
                 return true;
             case "type":
-                Input.SetFrame(Array.Empty<KeyCode>(), Array.Empty<KeyCode>(), rest.Replace("\\n", "\n"));
+                Input.SetFrame(Array.Empty<KeyCode>(), Array.Empty<KeyCode>(), rest.Replace("\\n", "\n").Replace("\\b", "\b"));
                 Program.Frame();
                 return true;
             case "click":

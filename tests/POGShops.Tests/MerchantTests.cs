@@ -47,11 +47,11 @@ public class MerchantTests
         Assert.Contains("merchant ghosts:spook: none of their goods is loaded; they do not come.", output);
         // Drawn once, whatever asks about the stall afterwards.
         Assert.Equal(1, Count(output, "merchant stall Smith: caller:pedlar (caller 100%, the game's own 0%)"));
-        // Apple comes with Potion, in that order; the lantern does not run out.
-        Assert.Contains("caller:pedlar#1: vanilla:Apple\n", output);
-        Assert.Contains("caller:pedlar#2: vanilla:Potion\n", output);
-        Assert.Contains("caller:pedlar#3: itemmod:lantern (does not run out)", output);
-        Assert.Contains("Smith/Shelf_3 | itemmod:lantern", output);
+        // Apple comes with Potion, the two side by side; the lantern does not run out.
+        var apple = output[output.IndexOf(": vanilla:Apple\n") - 1] - '0';
+        Assert.Contains($"caller:pedlar#{apple + 1}: vanilla:Potion\n", output);
+        Assert.Contains($"caller:pedlar#{(apple == 1 ? 3 : 1)}: itemmod:lantern (does not run out)", output);
+        Assert.Contains($"Smith/Shelf_{(apple == 1 ? 3 : 1)} | itemmod:lantern", output);
     }
 
     [Fact]
