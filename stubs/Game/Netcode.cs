@@ -418,7 +418,7 @@ namespace Unity.Netcode
         {
             lock (_peers)
                 if (_peers.TryGetValue(to, out var w))
-                    try { w.WriteLine(line); } catch (IOException) { _peers.Remove(to); }
+                    try { w.WriteLine(line); } catch (Exception e) when (e is IOException or ObjectDisposedException) { _peers.Remove(to); }
         }
 
         public void Broadcast(string line)

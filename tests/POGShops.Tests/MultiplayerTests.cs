@@ -135,11 +135,12 @@ public class MultiplayerTests
         }
         HostGame.Output(host);
 
-        // The two mod slots are answered; game slots, items and the id not spawned are not.
+        // The two mod slots are answered, with their tags as placed; game slots, items and the id
+        // not spawned are not.
         Assert.Equal(2, answers.Count);
         Assert.All(answers, a => Assert.StartsWith("LorbeRio.shops.slot ", a));
-        Assert.Contains(answers, a => a.EndsWith("|golf:cart"));
-        Assert.Contains(answers, a => a.EndsWith("|golf:bare"));
+        Assert.Contains(answers, a => a.Contains("|0,0.4,0.1|") && a.EndsWith("|0|golf:cart"));
+        Assert.Contains(answers, a => a.EndsWith("|1|golf:bare"));
     }
 
     /// <summary>The test as the other side of the link: tab-separated lines over one connection.</summary>
