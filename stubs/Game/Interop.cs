@@ -51,6 +51,7 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => _items.Count;
         public T this[int i] { get => _items[i]; set => _items[i] = value; }
         public void Add(T item) => _items.Add(item);
+        public bool Remove(T item) => _items.Remove(item);
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
 

@@ -227,6 +227,10 @@ namespace Unity.Netcode
                     var active = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
                     if (active.IsValid()) Link.Send(from, "scene\t" + active.name);
                     break;
+                case "bye" when IsServer:
+                    _clientIds.Remove(from);
+                    _clientScene.Remove(from);
+                    break;
                 case "welcome":
                     LocalClientId = ulong.Parse(f[1]);
                     IsConnectedClient = true;
@@ -411,6 +415,8 @@ namespace Unity.Netcode
                 }
                 catch (IOException) { }
                 catch (ObjectDisposedException) { }
+                // The other side has gone.
+                Inbox.Enqueue((from, new[] { "bye" }));
             }) { IsBackground = true }.Start();
         }
 
