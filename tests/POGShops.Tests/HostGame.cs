@@ -45,6 +45,9 @@ internal sealed class HostGame : IDisposable
 
     public string Read(string relativePath) => File.ReadAllText(Path.Combine(Root, relativePath));
 
+    /// <summary>How often a text stands in an output.</summary>
+    public static int Count(string output, string part) => output.Split(part).Length - 1;
+
     /// <summary>The host program's folder; a test may run a copy of it.</summary>
     public static readonly string BuiltHostDir = Path.GetDirectoryName(HostDll)!;
     public string HostDir = BuiltHostDir;
@@ -80,10 +83,13 @@ internal sealed class HostGame : IDisposable
     /// <summary>Runs the host program on a script to its end and gives what it printed.</summary>
     public static string Output(Process p)
     {
-        var stderr = p.StandardError.ReadToEndAsync();
+        string stderr = "";
+        p.ErrorDataReceived += (_, e) => stderr += e.Data + "\n";
+        p.BeginErrorReadLine();
         var output = p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(120_000), "the host program did not end");
-        Assert.True(p.ExitCode == 0, output + stderr.Result);
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, output + stderr);
         return output;
     }
 

@@ -12,7 +12,6 @@ public class MerchantTests
         => $"[LorbeRio_Shops]\nMerchantCeiling = {ceiling}\n[LorbeRio_Shops_Merchants]\n"
            + string.Join("\n", new[] { "caller", "ghosts", "grumps", "mutes", "golf" }.Select(m => m + " = " + (chances.FirstOrDefault(c => c.StartsWith(m + "=")) is { } c ? c[(m.Length + 1)..] : "0.0")));
 
-    private static int Count(string text, string part) => text.Split(part).Length - 1;
 
     [Fact]
     public void AFileSellerKeepsItsStallAndStocksItFromItsSlots()
@@ -46,7 +45,7 @@ public class MerchantTests
         Assert.Contains("[CallerMod] AddMerchants broken: False", output);
         Assert.Contains("merchant ghosts:spook: none of their goods is loaded; they do not come.", output);
         // Drawn once, whatever asks about the stall afterwards.
-        Assert.Equal(1, Count(output, "merchant stall Smith: caller:pedlar (caller 100%, the game's own 0%)"));
+        Assert.Equal(1, HostGame.Count(output, "merchant stall Smith: caller:pedlar (caller 100%, the game's own 0%)"));
         // Apple comes with Potion, the two side by side; the lantern does not run out.
         var apple = output[output.IndexOf(": vanilla:Apple\n") - 1] - '0';
         Assert.Contains($"caller:pedlar#{apple + 1}: vanilla:Potion\n", output);
@@ -85,8 +84,8 @@ public class MerchantTests
         g.With(Cfg, Settings("2.0", "caller=5.0"));
         var game = g.Play();
         var first = game.Do("host", "scene GameScene", "wait 2", "end", "scene GameScene", "wait 2");
-        Assert.Equal(1, Count(first, "MerchantCeiling = 2 is not from 0 to 1; using 0.75."));
-        Assert.Equal(1, Count(first, "LorbeRio_Shops_Merchants.caller = 5 is not from 0 to 1 (or -1); as the mod asks."));
+        Assert.Equal(1, HostGame.Count(first, "MerchantCeiling = 2 is not from 0 to 1; using 0.75."));
+        Assert.Equal(1, HostGame.Count(first, "LorbeRio_Shops_Merchants.caller = 5 is not from 0 to 1 (or -1); as the mod asks."));
         Assert.Contains("merchant stall Smith: ", first);
 
         g.With(Cfg, Settings("1.0", "caller=1.0"));

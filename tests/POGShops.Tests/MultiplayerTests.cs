@@ -84,7 +84,7 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void ClientWarnsOnceAboutUnreadableAnswersAndSaysWhenAnAnswerFindsNothing()
+    public async Task ClientWarnsOnceAboutUnreadableAnswersAndSaysWhenAnAnswerFindsNothing()
     {
         using var clientGame = new HostGame();
         int port = HostGame.FreePort();
@@ -92,7 +92,7 @@ public class MultiplayerTests
         listener.Start();
         var client = clientGame.Start("join " + port, "wait 2", "quit");
         string c;
-        using (var host = new Peer(listener.AcceptTcpClientAsync(new CancellationTokenSource(30_000).Token).AsTask().Result))
+        using (var host = new Peer(await listener.AcceptTcpClientAsync(new CancellationTokenSource(30_000).Token)))
         {
             listener.Stop();
             Assert.Equal("hello", host.Read());

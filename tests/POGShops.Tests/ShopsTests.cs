@@ -10,7 +10,6 @@ public class ShopsTests
     private static string Remove(string slot, params string[] items)
         => string.Join(",", items.Select(i => $$"""{ "slot": "{{Slot}}{{slot}}", "item": "{{i}}", "remove": true }"""));
 
-    private static int Count(string text, string part) => text.Split('\n').Count(l => l.Contains(part));
 
     [Fact]
     public void TheModStartsAfterLorbeRioAndSavesItsPreferences()
@@ -100,12 +99,12 @@ public class ShopsTests
             .With("UserData/MelonPreferences.cfg", "[LorbeRio_Shops]\nVanillaWeight = -1.0\n");
         var game = g.Play();
         var before = game.Do("host", "scene PitOfGoblin_Lobby", "scene PitOfGoblin_DarkBurg");
-        Assert.Equal(1, Count(before, "LorbeRio_Shops.VanillaWeight = -1 is not a number >= 0; using 10."));
+        Assert.Equal(1, HostGame.Count(before, "LorbeRio_Shops.VanillaWeight = -1 is not a number >= 0; using 10."));
 
         g.With("UserData/MelonPreferences.cfg", "[LorbeRio_Shops]\nVanillaWeight = 20.0\n");
         var after = game.Do("wait 0.1", "scene PitOfGoblin_Lobby", "scene PitOfGoblin_DarkBurg");
         game.Quit();
-        Assert.Equal(1, Count(after, "order golf; vanilla weight 20 (player setting)"));
+        Assert.Equal(1, HostGame.Count(after, "order golf; vanilla weight 20 (player setting)"));
     }
 
     [Fact]
@@ -130,7 +129,7 @@ public class ShopsTests
             """);
         var output = g.Run("host", "scene PitOfGoblin_InBetween", "wait 2", "end", "scene PitOfGoblin_InBetween", "wait 2");
 
-        Assert.Equal(2, Count(output, "Stand_B: itemmod:lantern (100% of 1 candidate(s))"));
+        Assert.Equal(2, HostGame.Count(output, "Stand_B: itemmod:lantern (100% of 1 candidate(s))"));
         Assert.DoesNotContain("[Error]", output);
     }
 
