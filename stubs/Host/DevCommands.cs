@@ -1,5 +1,7 @@
 // The host program's commands for playing at the keyboard and screen: keys, typing, clicks, the
 // screen's drawing and where the player looks.
+using Il2CppGame.Gameplay;
+using Il2CppGame.Menu;
 using UnityEngine;
 
 namespace Host;
@@ -25,6 +27,9 @@ internal static class DevCommands
                 Program.Frame();
                 return true;
             case "gui":
+                // The game's own screen: the round timer, and the pause menu when it is open.
+                if (GameMode_Round.Instance is { m_gameStarted: true } round) Console.WriteLine($"hud round time {round.RoundTime:0.00} s");
+                if (NetworkMenu.Instance is { IsOpened: true } menu) Console.WriteLine("menu pause" + (menu.m_canvas.enabled ? "" : " (canvas hidden)"));
                 foreach (var c in GUI.LastFrame) Console.WriteLine($"{c.Kind} {c.Text}");
                 return true;
             case "aim":

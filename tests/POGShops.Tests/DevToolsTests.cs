@@ -39,7 +39,7 @@ public class DevToolsTests
         Assert.Contains("label Seller nearby: vanilla:InBetween_Trader", hud);
         Assert.Contains("label Selected: Stand_B @Shops", hud);
         Assert.Contains("label editing golf (from Mods/golf/pogshop.json)", hud);
-        Assert.Equal("", After(output, "gui", 2));
+        Assert.DoesNotContain("label", After(output, "gui", 2));
     }
 
     [Fact]
@@ -73,9 +73,14 @@ public class DevToolsTests
         using var g = Tools().With("Mods/golf/pogshop.json", """{ "format": 1, "mod": "golf" }""");
         var output = g.Run("host", "scene PitOfGoblin_InBetween", "wait 1", "key F7", "key F9",
             "click itemmod", @"type \b\b\b\b\b\b\bgolf\n", "click Round timer: running (click to freeze)", "click Stand_B @Shops", "gui",
-            "click DarkBurg", "wait 0.1", "gui", "quit");
+            "click DarkBurg", "wait 0.1", "gui", "key F9", "gui", "quit");
 
         var panel = After(output, "gui");
+        Assert.Contains("menu pause (canvas hidden)", panel);
+        // The round's time stands still while frozen, and the pause menu closes with the panel.
+        var time = panel[..panel.IndexOf(" s\n")];
+        Assert.StartsWith(time + " s\n", After(output, "gui", 2));
+        Assert.DoesNotContain("menu pause", After(output, "gui", 3));
         Assert.Contains("button golf\n", panel);
         Assert.Contains("button Round timer: FROZEN (click to run)", panel);
         Assert.Contains("label Slots here: 6 (page 1/1)", panel);
