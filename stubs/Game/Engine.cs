@@ -64,8 +64,6 @@ namespace UnityEngine
         }
 
         public static void Destroy(Object o) { if (o is not null) o.DestroyNow(); }
-        public static void Destroy(Object o, float t) => Destroy(o);
-        public static void DestroyImmediate(Object o) => Destroy(o);
 
         public static void DontDestroyOnLoad(Object o)
         {
@@ -159,7 +157,6 @@ namespace UnityEngine
                 var go = o as GameObject ?? (o as Component)?.gameObject;
                 return go != null && go.scene.IsValid() && (includeInactive || go.activeInHierarchy);
             }).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     /// <summary>Marks a field of the stand-in's own bookkeeping, which Instantiate does not remap.</summary>
@@ -205,7 +202,6 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
-        public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -353,8 +349,6 @@ namespace UnityEngine
             var v = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(v.x / NonZero(localScale.x), v.y / NonZero(localScale.y), v.z / NonZero(localScale.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         private static float NonZero(float f) => f == 0 ? 1 : f;
     }
 }
@@ -369,7 +363,6 @@ namespace UnityEngine.SceneManagement
         public string name => Data?.Name;
         public int buildIndex => Data?.BuildIndex ?? -1;
         public int handle => Data?.GetHashCode() ?? 0;
-        public bool isLoaded => Data is { Loaded: true };
         public bool IsValid() => Data is { Loaded: true };
         public GameObject[] GetRootGameObjects() => Data?.Roots.ToArray() ?? Array.Empty<GameObject>();
     }

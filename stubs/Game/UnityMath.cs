@@ -15,9 +15,7 @@ public struct Vector3 : IFormattable, IEquatable<Vector3>
     public static Vector3 up => new(0, 1, 0);
     public static Vector3 down => new(0, -1, 0);
     public static Vector3 forward => new(0, 0, 1);
-    public static Vector3 back => new(0, 0, -1);
     public static Vector3 right => new(1, 0, 0);
-    public static Vector3 left => new(-1, 0, 0);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -149,7 +147,6 @@ public struct Quaternion
         var u = Vector3.Cross(f, r);
         return FromAxes(r, u, f);
     }
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
     /// <summary>The rotation whose columns are the given right, up and forward axes.</summary>
     internal static Quaternion FromAxes(Vector3 r, Vector3 u, Vector3 f)
