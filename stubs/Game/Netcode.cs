@@ -34,13 +34,6 @@ namespace Unity.Netcode
             nm.SendToSynced(nm.SpawnMessage(this));
         }
 
-        public void Despawn(bool destroy = true)
-        {
-            if (!_spawned) return;
-            NetworkManager.Singleton?.SpawnManager.Forget(this);
-            if (destroy) Destroy(gameObject);
-        }
-
         /// <summary>The behaviours this object spawns: its own and its children's, not nested objects'.</summary>
         internal IEnumerable<NetworkBehaviour> Behaviours
             => GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.gameObject.GetComponentInParent<NetworkObject>() == this);

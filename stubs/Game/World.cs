@@ -48,7 +48,4 @@ public static class World
         Time.realtimeSinceStartup += dt;
         Time.frameCount++;
     }
-
-    /// <summary>The network path that names an object in its scene (what two games match objects by).</summary>
-    public static string ScenePath(Transform t) => Unity.Netcode.NetworkManager.ScenePath(t);
 }

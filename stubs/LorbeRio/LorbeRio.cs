@@ -122,38 +122,20 @@ namespace LorbeRio.Core
     public sealed class Bridge
     {
         private const string Prefix = "LorbeRio.";
-        private readonly Dictionary<string, Action<ulong, string>> _handlers = new();
 
+        /// <summary>The handler goes onto the game's network manager, which is there before any mod starts.</summary>
         public void RegisterHandler(string action, Action<ulong, string> handler)
-        {
-            _handlers[action] = handler;
-            Hook();
-        }
+            => NetworkManager.Singleton?.CustomMessagingManager.RegisterNamedMessageHandler(Prefix + action, (sender, payload) =>
+            {
+                try { handler(sender, payload); }
+                catch (Exception e) { MelonLogger.Error($"[LorbeRio] bridge handler '{action}' failed: {e.Message}"); }
+            });
 
         public void SendToServer(string action, string payload)
-        {
-            Hook();
-            NetworkManager.Singleton?.CustomMessagingManager.SendNamedMessage(Prefix + action, NetworkManager.ServerClientId, payload);
-        }
+            => NetworkManager.Singleton?.CustomMessagingManager.SendNamedMessage(Prefix + action, NetworkManager.ServerClientId, payload);
 
         public void SendToClient(ulong clientId, string action, string payload)
-        {
-            Hook();
-            NetworkManager.Singleton?.CustomMessagingManager.SendNamedMessage(Prefix + action, clientId, payload);
-        }
-
-        /// <summary>The handlers go onto the network manager once there is one.</summary>
-        private void Hook()
-        {
-            var messages = NetworkManager.Singleton?.CustomMessagingManager;
-            if (messages == null) return;
-            foreach (var (action, handler) in _handlers)
-                messages.RegisterNamedMessageHandler(Prefix + action, (sender, payload) =>
-                {
-                    try { handler(sender, payload); }
-                    catch (Exception e) { MelonLogger.Error($"[LorbeRio] bridge handler '{action}' failed: {e.Message}"); }
-                });
-        }
+            => NetworkManager.Singleton?.CustomMessagingManager.SendNamedMessage(Prefix + action, clientId, payload);
     }
 
     public static class CompatibilityProbe
