@@ -75,11 +75,9 @@ static partial class ShopDevTools
     {
         var mine = SelectedDraftSlot();
         // The mod's own slot gets a pool entry; any other slot gets an Add op keyed by the
-        // selected id, and another mod's slot makes that mod a requirement, as a patch does.
+        // selected id.
         if (mine != null) mine.Pool.Add(new PoolEntry { Item = Short(item), Weight = weight });
         else _draft!.Add.Add(new AddOp { Slot = _selected!, Item = Short(item), Weight = weight });
-        if (mine == null && ShopIds.OwnerOf(_selected) is { } owner && owner != "vanilla" && owner != _draft!.Mod && !_draft.Requires.Contains(owner))
-            _draft.Requires.Add(owner);
         Changed($"added {item} x{weight:0.##} to {_selected}");
     }
 

@@ -164,7 +164,9 @@ namespace Il2CppEntities
     {
         public InventoryLootTable m_torsoSlot, m_headSlot, m_backSlot, m_leftHandSlot, m_rightHandSlot;
         /// <summary>What the NPC wears and holds, by slot.</summary>
-        public Dictionary<string, InventoryItem> Equipped { get; } = new();
+        public Dictionary<string, InventoryItem> Equipped { get; private set; } = new();
+        /// <summary>A copy holds its own equipment.</summary>
+        internal override void AfterCopy() => Equipped = new(Equipped);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnNetworkPostSpawn()

@@ -234,10 +234,10 @@ namespace MelonLoader
                     if (!string.IsNullOrEmpty(e.Description)) v.Comments.PrecedingComment = e.Description;
                     table.PutValue(e.Identifier, v, true);
                 }
-                _file.PutValue(c.Identifier, table, true);
+                Document.PutValue(c.Identifier, table, true);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            File.WriteAllText(FilePath, _file.SerializedValue);
+            File.WriteAllText(FilePath, Document.SerializedValue);
             _fileTime = File.GetLastWriteTimeUtc(FilePath);
         }
 

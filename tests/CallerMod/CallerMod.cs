@@ -30,7 +30,7 @@ public sealed class Caller : MelonMod
             {
                 new MerchantDef
                 {
-                    Id = "pedlar", Name = "Pip the Pedlar", Stalls = { "Smith" }, LeftHand = "vanilla:Sword", RightHand = "itemmod:ghost",
+                    Id = "pedlar", Name = "Pip the Pedlar", Stalls = { "Smith" }, LeftHand = "itemmod:ghost", RightHand = "vanilla:Apple",
                     Look = () => "{\"hat\":\"red\"}",
                     Goods =
                     {

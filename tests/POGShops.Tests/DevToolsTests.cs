@@ -123,6 +123,7 @@ public class DevToolsTests
             "click", "type lant", "click itemmod:lantern", "click Add", "click Save", "quit");
 
         Assert.DoesNotContain("outside this mod's scope", output);
+        Assert.Contains("\"requires\":[]", Flat(g.Read("UserData/LorbeRio/Shops/mine.pogshop.json")));
         Assert.Contains("order golf > mine", After(output, "click Save"));
     }
 

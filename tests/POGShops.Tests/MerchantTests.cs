@@ -60,7 +60,7 @@ public class MerchantTests
         g.With(Cfg, Settings("1.0", "caller=1.0"));
         var output = g.Run("host", "scene GameScene", "wait 2", "npcs");
 
-        Assert.Contains("npc Pip the Pedlar | cosmetics {\"hat\":\"red\"} | hands Sword / - | merchant caller:pedlar", output);
+        Assert.Contains("npc Pip the Pedlar | cosmetics {\"hat\":\"red\"} | hands - / Apple | merchant caller:pedlar", output);
         Assert.Contains("merchant caller:pedlar: itemmod:ghost for their hand is not loaded; the hand stays empty.", output);
         Assert.Contains("npc Wandering Merchant | cosmetics - | hands Sword / - | merchant -", output);
     }

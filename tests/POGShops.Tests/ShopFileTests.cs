@@ -183,23 +183,25 @@ public class ShopFileTests
     }
 
     [Fact]
-    public void CheckModScopeAllowsOwnVanillaAndRequiredSlotsOnly()
+    public void CheckModScopeChecksThePatchesSlotAndItemOwnersButNotAdds()
     {
         const string inScope = """
-            "add": [ { "slot": "cart", "item": "i" }, { "slot": "vanilla:X/Y", "item": "i" }, { "slot": "pog:a", "item": "i" } ]
+            "add": [ { "slot": "other:b", "item": "third:i" } ],
+            "patch": [ { "slot": "cart", "item": "i", "remove": true }, { "slot": "vanilla:X/Y", "item": "pog:i", "weight": 1 } ]
             """;
         var d = new List<Diagnostic>();
         Assert.True(ShopFileIO.CheckModScope(Read("{ \"format\": 1, \"mod\": \"golf\", \"requires\": [\"pog\"], " + inScope + " }"), d));
         Assert.Empty(d);
 
-        var file = Read("{ \"format\": 1, \"mod\": \"golf\", \"requires\": [\"pog\"], " + inScope + """
-            , "patch": [ { "slot": "other:b", "item": "i", "remove": true }, { "slot": "other:b", "item": "j", "remove": true },
-                         { "slot": "third:c", "item": "i", "weight": 1 } ] }
+        var file = Read("""
+            { "format": 1, "mod": "golf", "requires": ["pog"],
+              "patch": [ { "slot": "other:b", "item": "i", "remove": true }, { "slot": "other:b", "item": "j", "remove": true },
+                         { "slot": "pog:c", "item": "third:i", "weight": 1 } ] }
             """);
         Assert.False(ShopFileIO.CheckModScope(file, d));
         Assert.Equal(2, d.Count);
-        Assert.Contains(d, x => x.Message.Contains("'other:b'") && x.Message.Contains("add \"other\""));
-        Assert.Contains(d, x => x.Message.Contains("'third:c'") && x.Message.Contains("add \"third\""));
+        Assert.Contains(d, x => x.Message.Contains("slot 'other:b'") && x.Message.Contains("add \"other\""));
+        Assert.Contains(d, x => x.Message.Contains("item 'third:i'") && x.Message.Contains("add \"third\""));
     }
 
     [Fact]

@@ -53,6 +53,23 @@ public class ShopsTests
     }
 
     [Fact]
+    public void AnAddToAnotherModsSlotNeedsNoRequiresButAPatchDoes()
+    {
+        using var g = new HostGame();
+        g.With("Mods/golf/pogshop.json", """{ "format": 1, "mod": "golf", "slots": [ { "id": "cart", "scene": "PitOfGoblin_InBetween", "anchor": "vanilla:InBetween_Trader", "pos": [0, 0, 1] } ] }""")
+            .With("Mods/tennis/pogshop.json", """{ "format": 1, "mod": "tennis", "add": [ { "slot": "golf:cart", "item": "vanilla:Apple" } ] }""")
+            .With("Mods/bowls/pogshop.json", """{ "format": 1, "mod": "bowls", "patch": [ { "slot": "golf:cart", "item": "vanilla:Apple", "weight": 1 } ] }""")
+            .With("Mods/darts/pogshop.json", $$"""{ "format": 1, "mod": "darts", "patch": [ { "slot": "{{Slot}}Stand_B", "item": "golf:club", "remove": true } ] }""");
+        var output = g.Run("host", "scene PitOfGoblin_InBetween", "wait 4", "slots");
+
+        Assert.Contains("[Error] [LorbeRio] [Shops] Mods/bowls/pogshop.json: slot 'golf:cart' belongs to 'golf', outside this mod's scope", output);
+        Assert.Contains("[Error] [LorbeRio] [Shops] Mods/darts/pogshop.json: item 'golf:club' belongs to 'golf', outside this mod's scope", output);
+        Assert.Contains("2 shop file(s) from 2 mod(s)", output);
+        Assert.Contains("golf:cart: vanilla:Apple (100% of 1 candidate(s))", output);
+        Assert.Contains("slot golf:cart | Apple | tag shown", output);
+    }
+
+    [Fact]
     public void TheGamesSlotsAreStockedByTheRules()
     {
         using var g = new HostGame();
