@@ -87,7 +87,7 @@ internal static class SlotSync
 				_pending.Clear();
 				break;
 			}
-			yield return new WaitForSeconds(0.25f);
+			yield return new WaitForSecondsRealtime(0.25f);
 		}
 		// Also reached on timeout: questions that could not be sent in time are dropped.
 		_pending.Clear();                                    // single player or connection lost: nothing to sync

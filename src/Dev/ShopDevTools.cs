@@ -141,7 +141,9 @@ internal static partial class ShopDevTools
         var sign = GameObject.CreatePrimitive(PrimitiveType.Quad);
         UnityEngine.Object.Destroy(sign.GetComponent<Collider>());
         sign.transform.SetParent(g.transform, false);
-        sign.transform.localScale = new Vector3(0.14f, 0.004f, 0.14f);
+        // The quad lies in its XY plane; turned about X it lies flat, facing up.
+        sign.transform.localEulerAngles = new Vector3(90f, 0f, 0f);
+        sign.transform.localScale = new Vector3(0.14f, 0.14f, 1f);
         var tag = GameObject.CreatePrimitive(PrimitiveType.Cube);
         UnityEngine.Object.Destroy(tag.GetComponent<Collider>());
         tag.name = "Tag";
