@@ -24,7 +24,7 @@ internal static class MerchantSettings
     public static void Init(MelonPreferences_Category shops)
     {
         _shops = shops;
-        _ceiling = shops.CreateEntry("MerchantCeiling", 0.75, "Mod merchants, at most", "Host: the most of the dungeon merchants' stalls all mods together may take, 0 to 1. The mods' chances add up to it; past it all shrink in proportion.", false);
+        _ceiling = shops.CreateEntry("MerchantCeiling", MerchantDraw.StandardCeiling, "Mod merchants, at most", "Host: the most of the dungeon merchants' stalls all mods together may take, 0 to 1. The mods' chances add up to it; past it all shrink in proportion.", false);
         _classes = MelonPreferences.CreateCategory(ClassCategory, "LorbeRio dungeon merchants");
     }
 
@@ -44,11 +44,11 @@ internal static class MerchantSettings
     {
         get
         {
-            var value = _ceiling?.Value ?? 0.75;
-            // An out-of-range ceiling falls back to 0.75 and is warned about once.
+            var value = _ceiling?.Value ?? MerchantDraw.StandardCeiling;
+            // An out-of-range ceiling falls back to the standard one and is warned about once.
             if (MerchantDraw.IsShare(value)) return value;
-            if (_reported.Add("ceiling")) MelonLogger.Warning($"[LorbeRio] [Shops] MerchantCeiling = {value} is not from 0 to 1; using {0.75}.");
-            return 0.75;
+            if (_reported.Add("ceiling")) MelonLogger.Warning($"[LorbeRio] [Shops] MerchantCeiling = {value} is not from 0 to 1; using {MerchantDraw.StandardCeiling}.");
+            return MerchantDraw.StandardCeiling;
         }
         set => Set(_ceiling, value);
     }

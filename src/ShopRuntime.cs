@@ -369,7 +369,7 @@ internal static class ShopRuntime
         }
 
         var root = UnityEngine.Object.Instantiate(template.gameObject);
-        root.name = "POGShopSlot|" + ms.FullId; // marks the library's own slots
+        root.name = ShopScene.ModSlotPrefix + ms.FullId; // marks the library's own slots
         euler = def.Rot != null ? new Vector3(def.Rot[0], def.Rot[1], def.Rot[2]) : Vector3.zero;
         floorNote = "";
         if (!string.IsNullOrEmpty(def.After))
@@ -489,7 +489,7 @@ internal static class ShopRuntime
         if (seller?.m_itemsForSale == null)
             return new List<ShopLocation>();
         // The prefix matches the name given to placed slots in SpawnOne.
-        return seller.m_itemsForSale.Where(s => s != null && !s.gameObject.name.StartsWith("POGShopSlot|")).ToList()!;
+        return seller.m_itemsForSale.Where(s => s != null && !s.gameObject.name.StartsWith(ShopScene.ModSlotPrefix)).ToList()!;
     }
 
     /// <summary>The next place in the after slot's row, along the seller's own slots, past any earlier

@@ -35,7 +35,7 @@ internal static class Patch_ShopLocation_OnNetworkSpawn
         {
             // Only objects named with this prefix are released, after the game's spawn has
             // finished with them.
-            if (__instance != null && __instance.gameObject.name.StartsWith("POGShopSlot|"))
+            if (__instance != null && __instance.gameObject.name.StartsWith(ShopScene.ModSlotPrefix))
                 TemplateCopies.Release(__instance.gameObject);
         }
         catch (Exception ex)

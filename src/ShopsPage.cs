@@ -80,7 +80,7 @@ internal static class ShopsPage
         var entries = new List<ConfigEntry> { new HeaderEntry("Dungeon merchants (host)") };
         // The cap on all mods' chances together.
         entries.Add(new OptionsSliderEntry("All mods, at most",
-            () => Nearest(_capturing ? 0.75 : MerchantSettings.Ceiling), i => MerchantSettings.Ceiling = Steps[i] / 100.0, ceiling));
+            () => Nearest(_capturing ? MerchantDraw.StandardCeiling : MerchantSettings.Ceiling), i => MerchantSettings.Ceiling = Steps[i] / 100.0, ceiling));
         foreach (var merchant in MerchantStalls.Classes)
         {
             string mod = merchant.ModId;
@@ -89,9 +89,9 @@ internal static class ShopsPage
             string[] options = new[] { "as the mod asks (" + Percent(merchant.Chance) + ")" }
                 .Concat(ceiling.Select((s, i) => i == 0 ? "off" : s)).ToArray();
             entries.Add(new OptionsSliderEntry(merchant.Name,
-                () => _capturing || MerchantSettings.HostChance(mod) == -1.0
+                () => _capturing || MerchantSettings.HostChance(mod) == MerchantSettings.AsTheModAsks
                     ? 0 : 1 + Nearest(MerchantSettings.HostChance(mod)),
-                i => MerchantSettings.SetHostChance(mod, i == 0 ? -1.0 : Steps[i - 1] / 100.0), options));
+                i => MerchantSettings.SetHostChance(mod, i == 0 ? MerchantSettings.AsTheModAsks : Steps[i - 1] / 100.0), options));
         }
         POGConfig.Register(Page, entries, new ModInfo(ShopsMod.VERSION,
             "How often a mod's merchant keeps a dungeon merchant's stall instead "

@@ -48,11 +48,11 @@ internal sealed class ShopsPlugin : IPOGPlugin
 		SlotSync.Register();
 		var category = MelonPreferences.CreateCategory(PreferencesCategory, "LorbeRio shops");
 		_vanillaWeight = category.CreateEntry(
-			"VanillaWeight", 10d,
+			"VanillaWeight", ShopCatalogOptions.StandardVanillaWeight,
 			"Vanilla item weight",
 			"When a mod adds items to a game shop slot, each of the game's own items there gets this weight. " +
-				$"Mods weigh their items against {10d:0}: a mod item of weight " +
-				$"{10d:0} " +
+				$"Mods weigh their items against {ShopCatalogOptions.StandardVanillaWeight:0}: a mod item of weight " +
+				$"{ShopCatalogOptions.StandardVanillaWeight:0} " +
 				$"is as likely as a vanilla one. 0 = only the mods' items in such slots. Applies on the host, from the next scene.");
 		MerchantSettings.Init(category);
 
@@ -89,8 +89,8 @@ internal sealed class ShopsPlugin : IPOGPlugin
 	/// and the defaults are used.</summary>
 	public ShopCatalogOptions Options()
 	{
-		// Before Build creates the entry, the default of 10 is used.
-		var weight = _vanillaWeight?.Value ?? 10d;
+		// Before Build creates the entry, the standard weight is used.
+		var weight = _vanillaWeight?.Value ?? ShopCatalogOptions.StandardVanillaWeight;
 		if (ShopCatalogOptions.IsValidVanillaWeight(weight))
 			return new ShopCatalogOptions { DefaultVanillaWeight = weight };
 		// The flag is never cleared, so an invalid weight is warned about once per game session
@@ -99,7 +99,7 @@ internal sealed class ShopsPlugin : IPOGPlugin
 		{
 			_badWeightReported = true;
 			MelonLogger.Warning($"[LorbeRio] [Shops] {PreferencesCategory}.VanillaWeight = {weight} is not a number >= 0; " +
-				$"using {10d:0}.");
+				$"using {ShopCatalogOptions.StandardVanillaWeight:0}.");
 		}
 		return new ShopCatalogOptions();
 	}
@@ -169,7 +169,7 @@ internal sealed class ShopsPlugin : IPOGPlugin
 			$"{Catalog.ModSlots.Count} new slot(s), {Catalog.TargetedSlots.Count()} slot(s) with rules, " +
 			$"{MerchantStalls.Classes.Sum(c => c.Merchants.Count)} dungeon merchant(s) in {MerchantStalls.Classes.Count} class(es); " +
 			$"order {string.Join(" > ", Catalog.ModOrder)}" +
-			(Catalog.Options.DefaultVanillaWeight != 10d ? $"; vanilla weight {Catalog.Options.DefaultVanillaWeight:0.##} (player setting)" : ""));
+			(Catalog.Options.DefaultVanillaWeight != ShopCatalogOptions.StandardVanillaWeight ? $"; vanilla weight {Catalog.Options.DefaultVanillaWeight:0.##} (player setting)" : ""));
 	}
 
 	/// <summary>True when <paramref name="file"/> was found under the UserData working-copy folder.</summary>

@@ -36,7 +36,7 @@ internal static class SlotSync
 		if (_registered || CoreServices.Bridge == null) return;
 		CoreServices.Bridge.RegisterHandler(AskAction, OnAsk);
 		CoreServices.Bridge.RegisterHandler(InfoAction, OnInfo);
-		CoreServices.Bridge.RegisterHandler("shops.seller", SellerSync.OnInfo);
+		CoreServices.Bridge.RegisterHandler(SellerSync.InfoAction, SellerSync.OnInfo);
 		_registered = true;
 	}
 
@@ -55,7 +55,7 @@ internal static class SlotSync
 		if (no == null) return;
 		string goName = slot.gameObject.name;
 		// Skips slots already renamed and objects that are not runtime copies.
-		if (goName.StartsWith("POGShopSlot|") || !goName.EndsWith("(Clone)")) return;
+		if (goName.StartsWith(ShopScene.ModSlotPrefix) || !goName.EndsWith("(Clone)")) return;
 		AskAbout(no.NetworkObjectId);
 	}
 
@@ -115,7 +115,7 @@ internal static class SlotSync
 		}
 		// The template name marks the slot as synced, so OnClientSlotSpawned will not ask about it
 		// again.
-		slot.gameObject.name = "POGShopSlot|" + info.SlotId;
+		slot.gameObject.name = ShopScene.ModSlotPrefix + info.SlotId;
 		var tag = slot.m_priceTagText != null
 			? SlotTemplates.TopChildOf(slot.m_priceTagText.transform, slot.transform) : null;
 		if (tag != null)
@@ -136,12 +136,12 @@ internal static class SlotSync
 		{
 			// Not a slot: the id may be a seller's, which is answered with the seller's data.
 			var seller = SellerSync.Describe(nm, networkId);
-			if (seller != null) CoreServices.Bridge?.SendToClient(sender, "shops.seller", seller.Encode());
+			if (seller != null) CoreServices.Bridge?.SendToClient(sender, SellerSync.InfoAction, seller.Encode());
 			return;
 		}
 		// Game slots without the template name get no answer, and the client's copy stays as
 		// spawned.
-		if (!slot.gameObject.name.StartsWith("POGShopSlot|")) return;
+		if (!slot.gameObject.name.StartsWith(ShopScene.ModSlotPrefix)) return;
 		CoreServices.Bridge?.SendToClient(sender, InfoAction, Describe(networkId, slot).Encode());
 	}
 

@@ -94,7 +94,7 @@ internal static class SlotTemplates
 	{
 		// Duplicate under the inactive holder, so the copy stays inactive while it is configured.
 		var go = UnityEngine.Object.Instantiate(donor.gameObject, _holder!.transform);
-		go.name = "POGShopSlot|" + s.FullId;
+		go.name = ShopScene.ModSlotPrefix + s.FullId;
 		// activeSelf is true, but the copy stays inactive in the hierarchy while under the
 		// inactive holder.
 		go.SetActive(true);

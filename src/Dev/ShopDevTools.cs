@@ -217,15 +217,15 @@ internal static partial class ShopDevTools
         G.Box(r, "Shop tools — aim (F7 close, F9 panel)");
         G.Begin(r.x + 8, r.y + 24, r.width - 16);
         G.Label($"Mod: {_draft?.Mod}   scene: {SceneManager.GetActiveScene().name}"
-              + (_freeze ? "   timer frozen" : ""), 22);
+              + (_freeze ? "   timer frozen" : ""));
         // The 8 m matches the raycast reach in UpdateAim.
-        G.Label(_aimHit ? $"Looking at {_aimPoint:F2}" + (_aimSlot != null ? "  slot: " + Tail(_aimSlot) + " (Enter selects)" : "") : "Looking at nothing within 8 m", 22);
-        G.Label($"Seller nearby: {_aimSeller ?? "-"}", 22);
+        G.Label(_aimHit ? $"Looking at {_aimPoint:F2}" + (_aimSlot != null ? "  slot: " + Tail(_aimSlot) + " (Enter selects)" : "") : "Looking at nothing within 8 m");
+        G.Label($"Seller nearby: {_aimSeller ?? "-"}");
         var sel = SelectedDraftSlot();
         G.Label(sel == null ? $"Selected: {Tail(_selected) ?? "-"}"
-            : $"Selected: {sel.Id}  pos {Vec(sel.Pos):F3}  nudging the {(_nudgeTag ? "price tag" : "slot")} (T)", 22);
-        G.Label("F8 new slot here · G move selected here · arrows/PgUp/PgDn nudge · [ ] turn · Shift fine", 22);
-        G.Label(_status, 22);
+            : $"Selected: {sel.Id}  pos {Vec(sel.Pos):F3}  nudging the {(_nudgeTag ? "price tag" : "slot")} (T)");
+        G.Label("F8 new slot here · G move selected here · arrows/PgUp/PgDn nudge · [ ] turn · Shift fine");
+        G.Label(_status);
     }
 
     static void DrawPanel()
@@ -236,16 +236,16 @@ internal static partial class ShopDevTools
         G.Begin(r.x + 10, r.y + 26, 300);
         // The box is filled from the draft only once; after that it keeps what was typed.
         if (_modPrefEdit == null) _modPrefEdit = _draft?.Mod;
-        G.TextBox("mod", "Mod id", _modPrefEdit, ref _focus, 90);
-        if (G.Button("Load / start this mod's file", 22)) LoadDraft(_modPrefEdit);
-        G.Space(6);
-        G.Label("Scene: " + SceneManager.GetActiveScene().name, 22);
+        G.TextBox("mod", "Mod id", _modPrefEdit, ref _focus);
+        if (G.Button("Load / start this mod's file")) LoadDraft(_modPrefEdit);
+        G.Space();
+        G.Label("Scene: " + SceneManager.GetActiveScene().name);
         var jump = G.Buttons("Lobby", "InBetween", "DarkBurg");
         // The button order must match the order of these scene names.
         if (jump >= 0) JumpTo(new[] { "PitOfGoblin_Lobby", "PitOfGoblin_InBetween", "PitOfGoblin_DarkBurg" }[jump]);
-        if (G.Button(_freeze ? "Round timer: FROZEN (click to run)" : "Round timer: running (click to freeze)", 22))
+        if (G.Button(_freeze ? "Round timer: FROZEN (click to run)" : "Round timer: running (click to freeze)"))
             _freeze = !_freeze;
-        G.Space(6);
+        G.Space();
         var here = SlotsHere();
         // Pages of 14, rounded up, with at least one page. For example, 15 slots give 2 pages and
         // 0 slots give 1.
@@ -256,10 +256,10 @@ internal static partial class ShopDevTools
         if (flip == 0) _listPage = Math.Max(0, _listPage - 1);
         if (flip == 1) _listPage = Math.Min(pages - 1, _listPage + 1);
         foreach (var (key, label) in here.Skip(_listPage * 14).Take(14))
-            if (G.Button((key == _selected ? "> " : "") + label, 22)) _selected = key;
+            if (G.Button((key == _selected ? "> " : "") + label)) _selected = key;
 
         G.Begin(r.x + 330, r.y + 26, w - 340);
-        if (_selected == null) G.Label("Select a slot on the left, or aim at one (Enter) / place one (F8).", 22);
+        if (_selected == null) G.Label("Select a slot on the left, or aim at one (Enter) / place one (F8).");
         else DrawSlot();
 
         G.Begin(r.x + 330, r.y + h - 50, w - 340);
@@ -268,7 +268,7 @@ internal static partial class ShopDevTools
         // The version bump rebuilds the preview catalogue and previews from the reloaded files.
         if (act == 1) { ShopsPlugin.Instance?.Reload(); _draftVersion++; _status = "reloaded"; }
         if (act == 2) SetMode(Mode.Off);
-        G.Label(_status, 22);
+        G.Label(_status);
     }
 
     static void DrawSlot()
@@ -283,11 +283,11 @@ internal static partial class ShopDevTools
         }
         var loc = ShopScene.FindSlot(_selected);
         var rec = ShopRuntime.Records.TryGetValue(_selected, out var sr) ? sr : null;
-        G.Label($"seller {(loc?.m_shopKeeper != null ? ShopScene.SellerId(loc.m_shopKeeper) : "-")}  faction {loc?.m_shopFaction?.Value}  on sale now: {rec?.Picked ?? "(game's own choice)"}", 22);
-        foreach (var note in rec?.Notes.Take(3) ?? Enumerable.Empty<string>()) G.Label("  ! " + note, 22);
+        G.Label($"seller {(loc?.m_shopKeeper != null ? ShopScene.SellerId(loc.m_shopKeeper) : "-")}  faction {loc?.m_shopFaction?.Value}  on sale now: {rec?.Picked ?? "(game's own choice)"}");
+        foreach (var note in rec?.Notes.Take(3) ?? Enumerable.Empty<string>()) G.Label("  ! " + note);
 
         var resolved = ResolveSelected();
-        G.Label($"Chances with your draft (total weight {resolved.TotalWeight:0.##}):", 22);
+        G.Label($"Chances with your draft (total weight {resolved.TotalWeight:0.##}):");
         foreach (var e in resolved.Entries.Take(9))
         {
             var act = G.LabelWithButtons(
@@ -298,16 +298,16 @@ internal static partial class ShopDevTools
             if (act == 1) SetWeight(e, e.Weight + (e.Weight >= 10 ? 5 : 1));
             if (act == 2) Remove(e);
         }
-        G.Label("Who changed what:", 22);
+        G.Label("Who changed what:");
         // Newest four first.
-        foreach (var hr in resolved.History.Reverse<HistoryRecord>().Take(4)) G.Label("  " + hr, 22);
+        foreach (var hr in resolved.History.Reverse<HistoryRecord>().Take(4)) G.Label("  " + hr);
 
-        G.Space(6);
-        G.TextBox("filter", "Find item", _filter, ref _focus, 90);
+        G.Space();
+        G.TextBox("filter", "Find item", _filter, ref _focus);
         // Nothing is listed until the filter has text, and then at most four matches.
         foreach (var item in Items().Where(i => _filter.Length > 0 &&
                      i.IndexOf(_filter, StringComparison.OrdinalIgnoreCase) >= 0).Take(4).ToList())
-            if (G.Button((item == _pickItem ? "> " : "") + item, 22)) _pickItem = item;
+            if (G.Button((item == _pickItem ? "> " : "") + item)) _pickItem = item;
         var add = G.LabelWithButtons($"Add {_pickItem ?? "(pick an item)"} weight {_pickWeight:0.##}", "-", "+", "Add");
         // Never below 0.5. For example, 1 becomes 0.5, not 0.
         if (add == 0) _pickWeight = Math.Max(0.5, _pickWeight - (_pickWeight > 10 ? 5 : 1));
@@ -316,7 +316,7 @@ internal static partial class ShopDevTools
 
         var mine = SelectedDraftSlot();
         // Only slots in the draft can be deleted here.
-        if (mine != null && G.Button("Delete new slot " + mine.Id, 22))
+        if (mine != null && G.Button("Delete new slot " + mine.Id))
         {
             _draft!.Slots.Remove(mine);
             _selected = null;
