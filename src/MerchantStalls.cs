@@ -179,8 +179,7 @@ internal static class MerchantStalls
             // One fitting good is enough for the merchant to come.
             if (!fits)
             {
-                var unset = who + "|goods";
-                Once(unset, $"merchant {who}: none of their goods {(loaded.Count == 0 ? "is loaded" : "can be put out here")}; they do not come.");
+                Once(who + "|goods", $"merchant {who}: none of their goods {(loaded.Count == 0 ? "is loaded" : "can be put out here")}; they do not come.");
                 return false;
             }
         }

@@ -163,7 +163,7 @@ internal static class ShopRuntime
         // The endless flag is written only on the library's own slots, so a vanilla slot keeps the
         // game's copy-on-spawn setting.
         if (merchant?.Ours == true || catalog.ModSlots.ContainsKey(id))
-            ((ItemSpawner)slot).m_setSpawnCopyOnSpawn = pick.Endless;
+            slot.m_setSpawnCopyOnSpawn = pick.Endless;
         ApplyChoice(slot, prefab);
         // the count is of the entries that could be picked (weight usable, and "nothing" or a real item)
         int candidates = resolved.Entries.Count(e => usable(e) && WeightedPick.Usable(e.Weight));
@@ -193,7 +193,7 @@ internal static class ShopRuntime
             return;
         }
         memo.Prefab = ShopScene.ResolveItemPrefab(pick);
-        ((ItemSpawner)slot).m_setSpawnCopyOnSpawn = good.Endless;
+        slot.m_setSpawnCopyOnSpawn = good.Endless;
         ApplyChoice(slot, memo.Prefab);
         MelonLogger.Msg($"[LorbeRio] [Shops] {id}: {pick}{(good.Endless ? " (does not run out)" : "")}");
     }
@@ -312,11 +312,9 @@ internal static class ShopRuntime
 
         // where the slot goes, and what frame its "pos"/"rot" are in: a row end or a named point
         Transform frame;
-        Vector3 pos0, euler;
+        Vector3 pos0;
         Quaternion rot;
-        string floorNote;
         ShopLocation? rowEnd;
-        Il2CppGame.Gameplay.Faction faction;
         if (!string.IsNullOrEmpty(def.After))
         {
             // Null means "after" is not a side name, so it is taken as a slot id.
@@ -370,8 +368,8 @@ internal static class ShopRuntime
 
         var root = UnityEngine.Object.Instantiate(template.gameObject);
         root.name = ShopScene.ModSlotPrefix + ms.FullId; // marks the library's own slots
-        euler = def.Rot != null ? new Vector3(def.Rot[0], def.Rot[1], def.Rot[2]) : Vector3.zero;
-        floorNote = "";
+        var euler = def.Rot != null ? new Vector3(def.Rot[0], def.Rot[1], def.Rot[2]) : Vector3.zero;
+        string floorNote = "";
         if (!string.IsNullOrEmpty(def.After))
         {
             // "pos"/"rot" in the row end's frame, turned about the vertical only; the spot is snapped to the floor first
@@ -396,7 +394,7 @@ internal static class ShopRuntime
             rot = frame.rotation * Quaternion.Euler(euler);
         root.transform.SetPositionAndRotation(pos0, rot);
         var location = root.GetComponent<ShopLocation>();
-        faction = Il2CppGame.Gameplay.Faction.None;
+        var faction = Il2CppGame.Gameplay.Faction.None;
         if (seller != null)
         {
             location.m_shopKeeper = seller; // the slot's seller and its place in that seller's list
@@ -508,7 +506,7 @@ internal static class ShopRuntime
         {
             // Compares the underlying native objects, since two interop wrappers of one object
             // need not be the same reference.
-            if (((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)s).Pointer == ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)after).Pointer)
+            if (s.Pointer == after.Pointer)
                 from = row.Count;
             var p = s.transform.position;
             row.Add(new[] { p.x, p.y, p.z });

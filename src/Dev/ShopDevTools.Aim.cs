@@ -45,7 +45,7 @@ static partial class ShopDevTools
     {
         // Starts at the 8 m limit. A seller with no items gets 999 from DefaultIfEmpty (Min would
         // throw on empty) and is never chosen.
-        var best = (NpcSpawner)null;
+        NpcSpawner best = null;
         var bestDist = 8f;
         foreach (var s in ShopScene.SellersInLoadedScenes())
         {
@@ -176,7 +176,7 @@ static partial class ShopDevTools
         {
             // The tag offset lives in the slot's frame, slot rotation included.
             var frame = anchor.rotation * Quaternion.Euler(Vec(s.Rot));
-            s.PriceTag ??= new LorbeRio.Shops.Model.TagDef();
+            s.PriceTag ??= new TagDef();
             var tag = s.PriceTag.Pos != null ? Vec(s.PriceTag.Pos) : DefaultTagPos();
             tag += Quaternion.Inverse(frame) * worldDelta;
             s.PriceTag.Pos = V(tag);

@@ -28,8 +28,7 @@ internal static partial class ShopDevTools
     /// The customer's yaw is taken out first, so the offset carries over to a slot facing another
     /// way. Returns null when the neighbour or its price tag text is missing.
     /// </summary>
-    internal static LorbeRio.Shops.Model.TagDef TagLikeNeighbour(Il2CppGame.Spawning.ShopLocation neighbour,
-                                                                Vector3 customerForward)
+    internal static TagDef TagLikeNeighbour(ShopLocation neighbour, Vector3 customerForward)
     {
         if (neighbour == null || neighbour.m_priceTagText == null) return null;
         var holder = neighbour.m_itemHolder != null ? neighbour.m_itemHolder : neighbour.transform;
@@ -52,7 +51,7 @@ internal static partial class ShopDevTools
         // holder offset.
         var localOffset = donorHolder + new Vector3(toTag.x / NonZero(donorScale.x),
             toTag.y / NonZero(donorScale.y), toTag.z / NonZero(donorScale.z));
-        return new LorbeRio.Shops.Model.TagDef { Pos = V(localOffset), Rot = V(tagRot.eulerAngles) };
+        return new TagDef { Pos = V(localOffset), Rot = V(tagRot.eulerAngles) };
     }
 
     /// <summary>

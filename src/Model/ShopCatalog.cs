@@ -404,7 +404,7 @@ namespace LorbeRio.Shops.Model;
             // mod that only patches is listed after every mod that adds.
             return _ops.TryGetValue(slotId, out List<Op> ops)
                 ? ops.Select(o => o.Mod).Distinct().ToList()
-                : (IReadOnlyList<string>)new List<string>();
+                : new List<string>();
         }
 
         /// <summary>

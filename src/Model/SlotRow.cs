@@ -52,10 +52,9 @@ internal static class SlotRow
             return false;
         }
 
-        Line r;
         // The row is looked for at the named slot's own height, so a slot on a rack above the
         // counter is followed along that rack.
-        if (!TryRow(row, row[afterIndex][1], out r, out why))
+        if (!TryRow(row, row[afterIndex][1], out Line r, out why))
             return false;
         // A slot can sit at the row's height yet be left out of the fitted line, if it lay more
         // than OffLine off it.
@@ -96,9 +95,7 @@ internal static class SlotRow
     public static bool TryEndOnSide(
         IReadOnlyList<float[]> row, float[] seller, bool right, out int index, out string why)
     {
-        Line line;
-        int dir;
-        return TrySide(row, seller, right, out line, out index, out dir, out why);
+        return TrySide(row, seller, right, out _, out index, out _, out why);
     }
 
     /// <summary>
@@ -119,9 +116,7 @@ internal static class SlotRow
             return false;
         }
 
-        Line r;
-        int dir;
-        if (!TrySide(row, seller, right, out r, out endIndex, out dir, out why))
+        if (!TrySide(row, seller, right, out Line r, out endIndex, out int dir, out why))
             return false;
 
         var end = row[endIndex];
@@ -265,8 +260,7 @@ internal static class SlotRow
 
         // Refit over the slots on the line found and keep those that still lie on the fit. The
         // row's centre is the fitted line's own (Cx, Cz).
-        var fit = Fit(row, best);
-        float cx = fit.cx, cz = fit.cz, ax = fit.ax, az = fit.az;
+        var (cx, cz, ax, az) = Fit(row, best);
         // The refit can move the line, so members that now lie beyond OffLine are dropped again.
         best = best.Where(i => Distance(row[i], cx, cz, ax, az) <= OffLine).ToList();
         if (best.Count < 2)
