@@ -54,7 +54,7 @@ internal static class MerchantStalls
         }
         _all = all;
         // Add skips mods it already has, so rebuilding does not touch existing entries.
-        foreach (var class_ in all) MerchantSettings.Add(class_);
+        foreach (var c in all) MerchantSettings.Add(c);
         ShopsPage.Changed();
     }
 
@@ -112,7 +112,7 @@ internal static class MerchantStalls
         var places = s.Row.Count > 0 ? s.Row.Count : int.MaxValue;
         // Ready runs for each candidate during the draw and records its look. The look kept is
         // therefore the one given when that merchant was drawn.
-        var outcome = MerchantDraw.Draw(_all, s.Name, MerchantSettings.Ceiling, MerchantSettings.ChanceOf, (class_, m) => Ready(class_, m, places, looks), ShopRuntime.NextRandom);
+        var outcome = MerchantDraw.Draw(_all, s.Name, MerchantSettings.Ceiling, MerchantSettings.ChanceOf, (c, m) => Ready(c, m, places, looks), ShopRuntime.NextRandom);
         if (outcome.Merchant != null)
         {
             s.Class = outcome.Class;
@@ -122,7 +122,7 @@ internal static class MerchantStalls
             if (!outcome.Merchant.FromFile && outcome.Merchant.Goods.Count > 0) s.Goods = MerchantDraw.GoodsOrder(Loaded(outcome.Merchant), places, ShopRuntime.NextRandom);
         }
         // Shares are logged as percentages; for example, a share of 0.25 shows as "25%".
-        MelonLogger.Msg($"[LorbeRio] [Shops] merchant stall {s.Name}: {s.FullId ?? "the game's own"} ({string.Join(", ", outcome.Shares.Select(x => $"{x.Item1.ModId} {100 * x.Item2:0.#}%").Concat(new[] { $"the game's own {100 * outcome.GameShare:0.#}%" }))})");
+        MelonLogger.Msg($"[LorbeRio] [Shops] merchant stall {s.Name}: {s.FullId ?? "the game's own"} ({string.Join(", ", outcome.Shares.Select(x => $"{x.Class.ModId} {100 * x.Share:0.#}%").Concat(new[] { $"the game's own {100 * outcome.GameShare:0.#}%" }))})");
         return s;
     }
 
@@ -219,15 +219,15 @@ internal static class MerchantStalls
     public static Stall StallOf(NPCEntity npc)
     {
         if (npc == null || _all.Count == 0 || !ShopRuntime.IsHost) return null;
-        var no = npc.GetComponent<NetworkObject>();
-        if (no == null || !no.IsSpawned) return null;
+        var networkObject = npc.GetComponent<NetworkObject>();
+        if (networkObject == null || !networkObject.IsSpawned) return null;
         // Cached per network id, including null for sellers that are not ours.
-        if (_sellers.TryGetValue(no.NetworkObjectId, out var known)) return known;
+        if (_sellers.TryGetValue(networkObject.NetworkObjectId, out var known)) return known;
         // Matched by the native pointer of the spawner's network instance against this NPC's
         // NetworkObject.
-        var spawner = UnityEngine.Object.FindObjectsOfType<NpcSpawner>().FirstOrDefault(x => x != null && x.m_networkInstance != null && x.m_networkInstance.Pointer == no.Pointer);
+        var spawner = UnityEngine.Object.FindObjectsOfType<NpcSpawner>().FirstOrDefault(x => x != null && x.m_networkInstance != null && x.m_networkInstance.Pointer == networkObject.Pointer);
         var s = spawner != null ? Of(spawner.transform) : null;
-        return _sellers[no.NetworkObjectId] = s != null && s.Ours ? s : null;
+        return _sellers[networkObject.NetworkObjectId] = s != null && s.Ours ? s : null;
     }
 
     public static void BeforeSeller(NPCEntity npc)

@@ -23,8 +23,8 @@ internal static class SellerSync
         // The host and anything outside the dungeon scene skip this; the host names its own
         // sellers.
         if (npc == null || nm == null || nm.IsServer || SceneManager.GetActiveScene().name != MerchantStalls.DungeonScene) return;
-        var no = npc.GetComponent<NetworkObject>();
-        if (no != null) SlotSync.AskAbout(no.NetworkObjectId);
+        var networkObject = npc.GetComponent<NetworkObject>();
+        if (networkObject != null) SlotSync.AskAbout(networkObject.NetworkObjectId);
     }
 
     public static void OnInfo(ulong sender, string payload)

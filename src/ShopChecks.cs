@@ -74,8 +74,8 @@ internal static class ShopChecks
         // applies.
         if (!Once("item:" + item)) return;
 
-        var host = ItemsPlugin.Instance;
-        if (host != null && host.IsRegistered(item))
+        var items = ItemsPlugin.Instance;
+        if (items != null && items.IsRegistered(item))
         {
             MelonLogger.Warning(
                 $"{Tag} item '{item}' ({usedBy}) is registered but its template was not built " +

@@ -19,8 +19,8 @@ internal static class ShopItemPose
     {
         if (slot == null || item == null)
             return;
-        var host = ItemsPlugin.Instance;
-        if (host == null || !host.IsModItem(item))
+        var items = ItemsPlugin.Instance;
+        if (items == null || !items.IsModItem(item))
             return;
 
         var body = item.transform;

@@ -180,8 +180,8 @@ internal sealed class ShopsPlugin : IPOGPlugin
 		var path = Path.Combine(MelonEnvironment.GameRootDirectory, file.SourcePath ?? "");
 		try
 		{
-			var rel = Path.GetFullPath(path);
-			return rel.StartsWith(userDir, StringComparison.OrdinalIgnoreCase)
+			var full = Path.GetFullPath(path);
+			return full.StartsWith(userDir, StringComparison.OrdinalIgnoreCase)
 				|| Path.GetFullPath(file.SourcePath ?? "").StartsWith(userDir, StringComparison.OrdinalIgnoreCase);
 		}
 		catch { return false; }

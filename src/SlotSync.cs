@@ -51,12 +51,12 @@ internal static class SlotSync
 		var nm = NetworkManager.Singleton;
 		// The host already holds the named slots, so only clients ask.
 		if (slot == null || nm == null || nm.IsServer) return;
-		var no = slot.GetComponent<NetworkObject>();
-		if (no == null) return;
+		var networkObject = slot.GetComponent<NetworkObject>();
+		if (networkObject == null) return;
 		string goName = slot.gameObject.name;
 		// Skips slots already renamed and objects that are not runtime copies.
 		if (goName.StartsWith(ShopScene.ModSlotPrefix) || !goName.EndsWith("(Clone)")) return;
-		AskAbout(no.NetworkObjectId);
+		AskAbout(networkObject.NetworkObjectId);
 	}
 
 	/// <summary>Ask the host about a slot by its network id. The question is queued and sent once

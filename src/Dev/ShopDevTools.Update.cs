@@ -96,24 +96,24 @@ static partial class ShopDevTools
 
     static void OpenPause()
     {
-        var nm = NetworkMenu.Instance;
-        if (nm == null) return;
+        var menu = NetworkMenu.Instance;
+        if (menu == null) return;
         // Marks the pause as ours only when this code opened it, so ClosePause leaves a menu the
         // player had open.
-        if (!nm.IsOpened)
+        if (!menu.IsOpened)
         {
-            nm.TogglePauseMenu();
+            menu.TogglePauseMenu();
             _pausedByUs = true;
         }
-        if (nm.m_canvas != null) nm.m_canvas.enabled = false;
+        if (menu.m_canvas != null) menu.m_canvas.enabled = false;
     }
 
     static void ClosePause()
     {
-        var nm = NetworkMenu.Instance;
-        if (nm == null) return;
-        if (nm.m_canvas != null) nm.m_canvas.enabled = true;
-        if (_pausedByUs && nm.IsOpened) nm.TogglePauseMenu();
+        var menu = NetworkMenu.Instance;
+        if (menu == null) return;
+        if (menu.m_canvas != null) menu.m_canvas.enabled = true;
+        if (_pausedByUs && menu.IsOpened) menu.TogglePauseMenu();
         _pausedByUs = false;
     }
 

@@ -108,15 +108,15 @@ internal static partial class ShopDevTools
                 p => ShopIds.Qualify(p.Item, _draft!.Mod)).FirstOrDefault();
             // An empty pool leaves itemId null, which builds a preview with no item ghost.
             var key = slot.Id;
-            var want2 = itemId + "|" + _draftVersion;
+            var stamp = itemId + "|" + _draftVersion;
             // The name records the item and the draft version, so any draft edit or new heaviest
             // item rebuilds the preview. A ghost Unity has destroyed compares equal to null and is
             // rebuilt too.
-            if (!_previews.TryGetValue(key, out var ghost) || ghost == null || ghost.name != "ShopToolsPreview|" + want2)
+            if (!_previews.TryGetValue(key, out var ghost) || ghost == null || ghost.name != "ShopToolsPreview|" + stamp)
             {
                 if (ghost != null) UnityEngine.Object.Destroy(ghost);
                 ghost = BuildPreview(itemId);
-                ghost.name = "ShopToolsPreview|" + want2;
+                ghost.name = "ShopToolsPreview|" + stamp;
                 _previews[key] = ghost;
             }
             // Pos and Rot are stored in the anchor's frame and turned back into world space every
@@ -329,7 +329,7 @@ internal static partial class ShopDevTools
     {
         // Draft slots go first, so a placed slot that the scene already shows under the same key
         // is listed once.
-        var list = new List<(string, string)>();
+        var list = new List<(string Key, string Label)>();
         var scene = SceneManager.GetActiveScene().name;
         if (_draft != null)
             foreach (var s in _draft.Slots.Where(s => s.Scene == scene))
@@ -337,7 +337,7 @@ internal static partial class ShopDevTools
         foreach (var slot in ShopScene.SlotsInLoadedScenes())
         {
             var id = ShopScene.SlotId(slot);
-            if (!list.Any(x => x.Item1 == id)) list.Add((id, Tail(id)));
+            if (!list.Any(x => x.Key == id)) list.Add((id, Tail(id)));
         }
         return list;
     }

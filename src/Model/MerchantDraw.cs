@@ -59,12 +59,12 @@ namespace LorbeRio.Shops.Model
             {
                 double a = chance(c);
                 if (!(a > 0)) continue;
-                var ready_ = c.Merchants
+                var readyHere = c.Merchants
                     .Where(m => WeightedPick.Usable(m.Weight) && m.Stalls.Contains(stall) && ready(c, m)).ToList();
                 // A class with no merchant ready for this stall is dropped before scaling, so its
                 // ask does not shrink the others' shares.
-                if (ready_.Count == 0) continue;
-                kept.Add((c, ready_));
+                if (readyHere.Count == 0) continue;
+                kept.Add((c, readyHere));
                 asks.Add(a);
             }
             var shares = Shares(asks, ceiling);
@@ -116,16 +116,16 @@ namespace LorbeRio.Shops.Model
         public static List<PoolEntry> Together(PoolEntry entry, IReadOnlyList<PoolEntry> goods, ICollection<PoolEntry> outAlready)
         {
             var group = new List<PoolEntry>();
-            void Same(PoolEntry g)
+            void Gather(PoolEntry g)
             {
                 // Skipping what is already in the group stops a With cycle from recursing forever.
                 // An id with no entry gives null and is skipped.
                 if (g == null || group.Contains(g) || outAlready.Contains(g)) return;
                 group.Add(g);
                 foreach (var id in g.With)
-                    Same(goods.FirstOrDefault(x => x != null && x.Item == id));
+                    Gather(goods.FirstOrDefault(x => x != null && x.Item == id));
             }
-            Same(entry);
+            Gather(entry);
             return group;
         }
 

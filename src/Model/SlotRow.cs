@@ -58,7 +58,7 @@ internal static class SlotRow
             return false;
         // A slot can sit at the row's height yet be left out of the fitted line, if it lay more
         // than OffLine off it.
-        if (!r.Along.Any(p => p.Item1 == afterIndex))
+        if (!r.Along.Any(p => p.Index == afterIndex))
         {
             why = "the slot is off the row the seller's other slots form";
             return false;
@@ -69,8 +69,8 @@ internal static class SlotRow
         // Along is sorted by distance along (Ax, Az), so its last entry is the far end in that
         // direction and dir 1 steps further that way. Along always has at least two entries, so
         // the two ends are different slots.
-        if (r.Along[r.Along.Count - 1].Item1 == afterIndex) dir = 1;
-        else if (r.Along[0].Item1 == afterIndex) dir = -1;
+        if (r.Along[r.Along.Count - 1].Index == afterIndex) dir = 1;
+        else if (r.Along[0].Index == afterIndex) dir = -1;
         else
         {
             why = "the slot is in the middle of the row; name the slot at one of its ends";
@@ -78,12 +78,12 @@ internal static class SlotRow
         }
 
         // u runs along the row; the new slot keeps the named slot's height (y).
-        var an = row[afterIndex];
+        var named = row[afterIndex];
         // Example: Step 0.4, stepsPast 2, dir -1 gives u = -0.8, so the new slot lies 0.8 m back
         // from the first slot along the row.
         float u = dir * r.Step * stepsPast;
         // Only x and z move; y is the named slot's own, not the row's fitted level.
-        pos = new[] { an[0] + r.Ax * u, an[1], an[2] + r.Az * u };
+        pos = new[] { named[0] + r.Ax * u, named[1], named[2] + r.Az * u };
         why = null;
         return true;
     }
@@ -174,8 +174,8 @@ internal static class SlotRow
         float rightX = dz;
         float rightZ = -dx;
 
-        int firstSlot = r.Along[0].Item1;
-        int lastSlot = r.Along[r.Along.Count - 1].Item1;
+        int firstSlot = r.Along[0].Index;
+        int lastSlot = r.Along[r.Along.Count - 1].Index;
         // Each end is projected onto the right-hand direction, and the larger value is the end
         // lying further to the right.
         float first = (row[firstSlot][0] - r.Cx) * rightX + (row[firstSlot][2] - r.Cz) * rightZ;
@@ -217,24 +217,24 @@ internal static class SlotRow
         // The best line is the one with the most members; on equal counts it is the one with the
         // smallest summed distance off the line.
         double bestExcess = double.MaxValue;
-        bool pinned = false;
+        bool tooClose = false;
         for (int a = 0; a < at.Count; a++)
         {
             for (int b = a + 1; b < at.Count; b++)
             {
                 var p = row[at[a]];
                 var q = row[at[b]];
-                float m1 = q[0] - p[0], m2 = q[2] - p[2];
-                float chord = (float)Math.Sqrt(m1 * m1 + m2 * m2);
-                // A pair this close gives no direction to trust. pinned records that one was seen,
+                float dx = q[0] - p[0], dz = q[2] - p[2];
+                float chord = (float)Math.Sqrt(dx * dx + dz * dz);
+                // A pair this close gives no direction to trust. tooClose records that one was seen,
                 // so that if no pair gives a direction the message can say the slots are too
                 // close.
                 if (chord < OffLine)
                 {
-                    pinned = true;
+                    tooClose = true;
                     continue;
                 }
-                float ux = m1 / chord, uz = m2 / chord;
+                float ux = dx / chord, uz = dz / chord;
                 // p and q lie on their own line, so each tried line has at least those two
                 // members.
                 var members = at.Where(i => Distance(row[i], p[0], p[2], ux, uz) <= OffLine).ToList();
@@ -247,7 +247,7 @@ internal static class SlotRow
                 }
             }
         }
-        if (best == null && pinned)
+        if (best == null && tooClose)
         {
             why = $"the seller's slots are closer than {OffLine:0.00} m, too close to step along";
             return false;
@@ -271,11 +271,11 @@ internal static class SlotRow
 
         // Positions are measured from the centroid along (ax, az), so the sign Fit gives the
         // direction decides which end comes first.
-        var along = best.Select(i => (i, (row[i][0] - cx) * ax + (row[i][2] - cz) * az))
-            .OrderBy(p => p.Item2).ToList();
+        var along = best.Select(i => (Index: i, At: (row[i][0] - cx) * ax + (row[i][2] - cz) * az))
+            .OrderBy(p => p.At).ToList();
         // The row's own spacing is the median of the gaps between neighbouring slots.
         var gaps = new List<float>();
-        for (int k = 1; k < along.Count; k++) gaps.Add(along[k].Item2 - along[k - 1].Item2);
+        for (int k = 1; k < along.Count; k++) gaps.Add(along[k].At - along[k - 1].At);
         gaps.Sort();
         // Taking the median means a single missing slot, which makes one double gap, does not
         // change the step. Example: gaps 0.3, 0.4, 1.2 give 0.4. On an even count this takes the
@@ -333,6 +333,6 @@ internal static class SlotRow
     {
         public float Cx, Cz, Ax, Az, Step;
         /// <summary>Slot indices along the line with their distance along it, shortest first.</summary>
-        public List<(int, float)> Along;
+        public List<(int Index, float At)> Along;
     }
 }
