@@ -150,7 +150,7 @@ namespace LorbeRio.Shops.Model;
                 requires[mod] = RequiresOf(byMod[mod], null);
             }
 
-            // Pass A: mod-introduced slots first, in order, so later mods'
+            // Mod-introduced slots first, in order, so later mods'
             // adds/patches can point at an earlier mod's slot.
             foreach (string mod in ModOrder)
             {
@@ -197,7 +197,7 @@ namespace LorbeRio.Shops.Model;
                 }
             }
 
-            // Pass B: adds, in order.
+            // Then adds, in order.
             foreach (string mod in ModOrder)
             {
                 foreach (ShopFile f in byMod[mod])
@@ -214,7 +214,7 @@ namespace LorbeRio.Shops.Model;
                 }
             }
 
-            // Pass C handles patches, only after every mod's adds are in place. A patch therefore
+            // Patches come only after every mod's adds are in place. A patch therefore
             // sees adds from mods anywhere in the order.
             foreach (string mod in ModOrder)
             {

@@ -63,9 +63,9 @@ namespace LorbeRio.Shops.Model;
     public sealed class SlotDef
     {
         public string Id { get; set; }
-        /// <summary>PoGScene enum NAME, eg "DREEWHARTON".</summary>
+        /// <summary>Scene name, eg "PitOfGoblin_InBetween".</summary>
         public string Scene { get; set; }
-        /// <summary>Optional SkateparkMerchant id (eg "LILCITY_cart_service") at whose empty point the slot claims its first free spot and whose prop it imitates.</summary>
+        /// <summary>Optional NpcSpawner id (eg "vanilla:InBetween_Trader") at whose empty point the slot claims its first free spot and whose prop it imitates.</summary>
         public string Seller { get; set; }
         /// <summary>Which of the seller's equipped props this shop imitates; blank is the seller's first stand. Props repeat within a preset, so match on position, not name.</summary>
         public string Anchor { get; set; }
@@ -162,7 +162,7 @@ namespace LorbeRio.Shops.Model;
         /// </summary>
         public string Id { get; set; }
 
-        /// <summary>Mesh source and default stand position, reusing SkateparkMerchant's street-seller preset by name (EST, CAMPPOG, ...).</summary>
+        /// <summary>The dungeon merchant stall the seller trades at, by the stall's name (EntranceCave_Shopkeeper_Smith, ...).</summary>
         public string Preset { get; set; }
 
         /// <summary>Group weight of having this seller present at all.</summary>

@@ -44,7 +44,7 @@ namespace LorbeRio.Shops.Model
         // The chance of an entry out of the total weight of the slot
         public double ChanceOf(SlotEntry e) => TotalWeight > 0 ? e.Weight / TotalWeight : 0;
 
-        // The chance that an item, summing everything for it
+        // The chance of an item, summing every entry for it
         public double ChanceOfItem(string item)
         {
             if (!(TotalWeight > 0)) return 0;
