@@ -463,8 +463,9 @@ internal static class ShopRuntime
             var p = s.transform.position;
             return new[] { p.x, p.y, p.z };
         }).ToList();
-        var sellerPos = seller.transform.position;
-        if (!SlotRow.TryEndOnSide(ownPositions, new[] { sellerPos.x, sellerPos.y, sellerPos.z }, right, out int row, out why))
+        var position = seller.transform.position;
+        var sellerPos = new[] { position.x, position.y, position.z };
+        if (!SlotRow.TryEndOnSide(ownPositions, sellerPos, right, out int row, out why))
             return false;
         end = own[row];
         // past this end's earlier placed slots that are still in the scene
@@ -473,7 +474,7 @@ internal static class ShopRuntime
         // id so that re-placing it keeps its index. With two such slots, this one takes the third
         // place.
         int siblings = _placedAfter.Count(kv => kv.Value == endId && kv.Key != fullId && ShopScene.FindSlot(kv.Key) != null);
-        if (!SlotRow.TryPlaceAtSide(ownPositions, new[] { sellerPos.x, sellerPos.y, sellerPos.z }, right, siblings + 1, out var placed, out _, out why))
+        if (!SlotRow.TryPlaceAtSide(ownPositions, sellerPos, right, siblings + 1, out var placed, out _, out why))
             return false;
         // Recorded only on success, so a failed placement does not push later slots further out.
         _placedAfter[fullId] = endId;
